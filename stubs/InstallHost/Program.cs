@@ -50,6 +50,12 @@ namespace InstallHost
             {
                 Installer installer = (Installer)Activator.CreateInstance(type);
                 installer.Context = new InstallContext(null, parameters);
+                // Mono's InstallContext lowers the case of the values as well as the keys: put the
+                // values back as given, since a targetdir path must keep its case here.
+                foreach (string item in parameters.Where(p => p.Contains('=')))
+                {
+                    installer.Context.Parameters[item.Remove(item.IndexOf('='))] = item.Substring(item.IndexOf('=') + 1);
+                }
                 IDictionary state = new Hashtable();
                 if (uninstall)
                 {
