@@ -97,7 +97,10 @@ namespace FendeNia
             // Uninstall VAC Driver
             try
             {
-                VacInstaller.Uninstall();
+                if (!VacInstaller.Uninstall())
+                {
+                    Context.LogMessage("Warning: Virtual Audio Cable driver removal failed or was skipped.");
+                }
             }
             catch (Exception ex)
             {

@@ -104,8 +104,9 @@ namespace FendeNia.Tests
             {
                 File.Move(inf + ".moved", inf);
             }
-            // The tool exits non-zero when the device to remove is not there.
+            // The tool exits non-zero when the device to remove is not there, and Uninstall logs it.
             Assert.False(VacInstaller.Uninstall());
+            Assert.Contains("Warning: Virtual Audio Cable driver removal failed or was skipped.", Run(false));
         }
 
         [Fact]
