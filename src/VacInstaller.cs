@@ -96,11 +96,11 @@ namespace FendeNia
             // Check CurrentMajorVersionNumber for Windows 10/11 properly
             try 
             {
-                using (RegistryKey ndKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+                using (RegistryKey currentVersionKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
                 {
-                    if (ndKey != null)
+                    if (currentVersionKey != null)
                     {
-                        object val = ndKey.GetValue("CurrentMajorVersionNumber");
+                        object val = currentVersionKey.GetValue("CurrentMajorVersionNumber");
                         // The value is used only when it is stored as a DWORD, which comes back as
                         // int. A missing key, another type or a read error leaves the OSVersion
                         // major unchanged.
