@@ -140,9 +140,17 @@ namespace FendeNia
                     CreateNoWindow = true
                 };
 
-    // This waits at most 30 seconds. If the tool is still running, reading ExitCode throws and the
-    // catch returns false.
-    try { using (Process p = Process.Start(psi)) { if (p == null) return false; p.WaitForExit(30000); return p.ExitCode == 0; } }
+                // This waits at most 30 seconds. If the tool is still running, reading ExitCode
+                // throws and the catch returns false.
+                try
+                {
+                    using (Process p = Process.Start(psi))
+                    {
+                        if (p == null) return false;
+                        p.WaitForExit(30000);
+                        return p.ExitCode == 0;
+                    }
+                }
                 catch (Exception)
                 {
                     return false;
